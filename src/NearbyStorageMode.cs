@@ -1,0 +1,7 @@
+namespace InventoryTweaks;
+
+public enum NearbyStorageMode
+{
+	Open,
+	Nearby
+}
