@@ -188,6 +188,7 @@ internal static class InventoryUi
         modeButton.interactable = Player.m_localPlayer;
         modeLabel.text = ModText.Mode(InventoryTweaksPlugin.StrictAutoPickup.Value);
         combineLabel.text = ModText.Combine;
+        {
         var tooltip = combineButton.GetComponent<UITooltip>();
         if (!tooltip.m_tooltipPrefab) ConfigureTooltip(tooltip, gui, gui.m_takeAllButton);
         tooltip.m_topic = ModText.Combine; tooltip.m_text = ModText.CombineHint;
@@ -239,6 +240,7 @@ internal static class InventoryUi
         if (!filterVisibilityTooltip.m_tooltipPrefab) ConfigureTooltip(filterVisibilityTooltip, gui, gui.m_takeAllButton);
         filterVisibilityTooltip.m_topic = ModText.FilterVisibilityTitle;
         filterVisibilityTooltip.m_text = ModText.FilterVisibilityHint;
+        }
         UpdateFilterIcons(gui);
         UpdateHints(gui);
     }

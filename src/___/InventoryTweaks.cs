@@ -219,7 +219,7 @@ public sealed class InventoryTweaksPlugin : BaseUnityPlugin
             ShowPickupFilter.Value = settings.showPickupFilter;
             ShowPinnedSlotBorder.Value = settings.showPinnedSlotBorder;
             ShowControlHints.Value = settings.showControlHints;
-            NearbyStorage.Mode.Value = settings.nearbyStorageMode == 1 ? NearbyStorageMode.Priority : NearbyStorageMode.Ordinary;
+            NearbyStorage.Mode.Value = settings.nearbyStorageMode == 1 ? NearbyStorageMode.Nearby : NearbyStorageMode.Open;
             NearbyStorage.Radius.Value = StorageTransferRules.NormalizeRadius(settings.nearbyStorageRadius);
             ButtonOffset.Value = new Vector2(settings.buttonOffsetX, settings.buttonOffsetY);
             GhostOpacity.Value = settings.ghostOpacity;
@@ -271,7 +271,7 @@ public sealed class InventoryTweaksPlugin : BaseUnityPlugin
     internal static void ToggleAutomaticCombine() { AutoCombineOnPickup.Value = !AutoCombineOnPickup.Value; Instance.Config.Save(); }
     internal static void TogglePickupFilterVisibility() { ShowPickupFilter.Value = !ShowPickupFilter.Value; Instance.Config.Save(); if (InventoryGui.instance) InventoryUi.EnsureButton(InventoryGui.instance); }
     internal static void TogglePinnedSlotBorder() { ShowPinnedSlotBorder.Value = !ShowPinnedSlotBorder.Value; Instance.Config.Save(); if (InventoryGui.instance) InventoryUi.EnsureButton(InventoryGui.instance); }
-    internal static void ToggleNearbyStorageMode() { NearbyStorage.Mode.Value = NearbyStorage.Mode.Value == NearbyStorageMode.Priority ? NearbyStorageMode.Ordinary : NearbyStorageMode.Priority; Instance.Config.Save(); if (InventoryGui.instance) NearbyStorageUi.Update(InventoryGui.instance); }
+    internal static void ToggleNearbyStorageMode() { NearbyStorage.Mode.Value = NearbyStorage.Mode.Value == NearbyStorageMode.Nearby ? NearbyStorageMode.Open : NearbyStorageMode.Nearby; Instance.Config.Save(); if (InventoryGui.instance) NearbyStorageUi.Update(InventoryGui.instance); }
     internal static void QueuePickupCombine() { if (AutoCombineOnPickup.Value && Player.m_localPlayer && LoadDepth == 0) pendingPickupOwner = Player.m_localPlayer; }
     internal static void ResetPins() { if (!Player.m_localPlayer || LoadDepth > 0 || !EnsurePins()) return; invalidSave = false; Pins.Clear(); PickupFilters.Clear(); FilterRevision++; SavePins(); Notify(ModText.PinsReset); }
     internal static bool IsPickupFiltered(ItemDrop.ItemData item) { return AutoPickupDepth > 0 && EnsurePins() && Rules.BlocksPickup(PickupFilters, Prefab(item), true); }
