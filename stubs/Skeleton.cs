@@ -1,3 +1,4 @@
+// Stand-in declarations of every Unity, TextMeshPro, BepInEx and Valheim type the plug-in uses; the members live in the other stub files.
 namespace UnityEngine {
  public partial class Object {} public partial class GameObject : Object {} public partial class Component : Object {} public partial class Behaviour : Component {} public partial class MonoBehaviour : Behaviour {}
  public partial class Transform : Component {} public partial class RectTransform : Transform {}
