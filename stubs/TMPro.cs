@@ -7,17 +7,15 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4610, MidlineLeft = 4609, CenterGeoAligned = 16898 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514 }
+    public enum TextWrappingModes { NoWrap, Normal }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
     public class TMP_FontAsset : UnityEngine.Object { }
 
     public partial class TMP_Text
     {
         [SerializeField] protected string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public void SetText(string value) => text = value;
         public float fontSize { get; set; } = 36;
         public float fontSizeMin { get; set; } = 18;
         public float fontSizeMax { get; set; } = 72;
@@ -26,8 +24,6 @@ namespace TMPro
         public Vector4 margin { get; set; }
         public float lineSpacing { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
         public FontStyles fontStyle { get; set; }
@@ -37,22 +33,17 @@ namespace TMPro
     public partial class TMP_InputField
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [SerializeField] string m_Text = "";
         public SubmitEvent onEndEdit { get; set; } = new();
-        public SubmitEvent onSubmit { get; set; } = new();
         public OnChangeEvent onValueChanged { get; set; } = new();
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public LineType lineType { get; set; }
-        public ContentType contentType { get; set; }
         public int characterLimit { get; set; }
         public Color caretColor { get; set; } = new(50f / 255, 50f / 255, 50f / 255, 1);
         public bool customCaretColor { get; set; }
-        public bool readOnly { get; set; }
         public bool isFocused { get; private set; }
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string value) => SetText(value, false);
@@ -64,11 +55,10 @@ namespace TMPro
             if (m_Text == value) return;
             m_Text = value;
             if (textComponent) textComponent.text = value;
-            if (placeholder) placeholder.enabled = value.Length == 0;
             if (notify) onValueChanged.Invoke(value);
         }
         void OnEnable() { if (textComponent) textComponent.text = m_Text; }
-        public void ActivateInputField() { if (IsActive() && IsInteractable() && !readOnly) isFocused = true; }
+        public void ActivateInputField() { if (IsActive() && IsInteractable()) isFocused = true; }
         public void DeactivateInputField() => DeactivateInputField(false);
         public void DeactivateInputField(bool clearSelection)
         {
