@@ -194,7 +194,6 @@ namespace BepInEx.Configuration
         internal static readonly ManualLogSource Log = new("BepInEx");
         private readonly object ioLock = new();
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new();
-        private bool reloading;
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new();
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
@@ -227,8 +226,7 @@ namespace BepInEx.Configuration
                 entries[configDefinition] = entry;
                 if (OrphanedEntries.TryGetValue(configDefinition, out var raw))
                 {
-                    reloading = true;
-                    try { entry.SetSerializedValue(raw); } finally { reloading = false; }
+                    entry.SetSerializedValue(raw);
                     OrphanedEntries.Remove(configDefinition);
                 }
                 if (SaveOnConfigSet) Save();
@@ -252,8 +250,7 @@ namespace BepInEx.Configuration
                     var def = new ConfigDefinition(section, line.Substring(0, eq).Trim());
                     var value = line.Substring(eq + 1).Trim();
                     if (!entries.TryGetValue(def, out var entry)) { OrphanedEntries[def] = value; continue; }
-                    reloading = true;
-                    try { entry.SetSerializedValue(value); } finally { reloading = false; }
+                    entry.SetSerializedValue(value);
                 }
             }
         }
@@ -300,7 +297,7 @@ namespace BepInEx.Configuration
                     catch (Exception e) { Log.LogError(e); }
                 }
             }
-            if (SaveOnConfigSet && !reloading) Save();
+            if (SaveOnConfigSet) Save();
         }
     }
 

@@ -34,7 +34,7 @@ public static class World
     public static Player Start(string name)
     {
         if (Player.m_localPlayer) Leave();
-        if (FejdStartup.instance) UnityEngine.Object.Destroy(FejdStartup.instance.gameObject);
+        foreach (var menu in new Component[] { FejdStartup.instance, UnifiedPopup.instance }) if (menu) UnityEngine.Object.Destroy(menu.gameObject);
         if (!UnifiedPopup.instance) UnifiedPopup.CreateForMenu();
         if (!ObjectDB.instance) ObjectDB.CreateDatabase();
         ZNet.CreateForWorld(1);
