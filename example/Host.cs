@@ -112,7 +112,7 @@ public sealed class Host
             case "stackall": Me.GetType(); if (!InventoryGui.instance.IsContainerOpen()) throw new HostError("no chest is open"); UiHost.Click(InventoryGui.instance.m_stackAllButton.gameObject); World.Frame(); break;
             case "hold": Need(words, 1, 1, "hold CHEST"); Me.GetType(); Hold(Chest(words[1])); break;
             case "use": Need(words, 1, 2, "use STATION [fuel]"); Me.GetType(); if (words.Count == 3 && words[2] != "fuel") throw new HostError("usage: use STATION [fuel]"); Use(Station(words[1]), words.Count == 3); World.Frame(); break;
-            case "craft": Need(words, 1, 1, "craft ITEM"); Me.GetType(); Visible(); if (!InventoryGui.instance.SelectRecipe(words[1])) throw new HostError("no recipe " + words[1] + " here"); World.Frame(); UiHost.Click(Ui("Craft")); World.Frame(); break;
+            case "craft": Need(words, 1, 1, "craft ITEM"); Me.GetType(); Visible(); if (!InventoryGui.instance.SelectRecipe(words[1])) throw new HostError("no recipe " + words[1] + " here"); World.Frame(); UiHost.Click(Ui("Craft")); World.Wait(0.3f); break;
             case "hammer": Me.GetType(); Me.SetPlaceMode(WorldPrefabs.BuildPieces.ToList()); World.Frame(); break;
             case "build": Need(words, 3, 3, "build PIECE X Z"); Me.GetType(); Build(words[1], new Vector3(Number(words[2]), 0, Number(words[3]))); break;
             case "config": Config(words); break;
