@@ -17,12 +17,7 @@ public partial class Hud
     public TMP_Text m_buildSelection;
     public GameObject[] m_requirementItems;
 
-    public static Hud CreateForWorld()
-    {
-        var go = new GameObject("Hud", typeof(RectTransform), typeof(Canvas));
-        UiBuild.Stretch((RectTransform)go.transform);
-        return go.AddComponent<Hud>();
-    }
+    public static Hud CreateForWorld() => UiBuild.Canvas<Hud>();
 
     private void Awake()
     {
@@ -166,12 +161,7 @@ public partial class FejdStartup
     public static FejdStartup instance;
     public GameObject m_mainMenu;
 
-    public static FejdStartup CreateForMenu()
-    {
-        var go = new GameObject("FejdStartup", typeof(RectTransform), typeof(Canvas));
-        UiBuild.Stretch((RectTransform)go.transform);
-        return go.AddComponent<FejdStartup>();
-    }
+    public static FejdStartup CreateForMenu() => UiBuild.Canvas<FejdStartup>();
 
     private void Awake()
     {
@@ -206,12 +196,7 @@ public partial class UnifiedPopup
     public Button buttonCenter;
     public bool m_focused;
 
-    public static UnifiedPopup CreateForMenu()
-    {
-        var go = new GameObject("UnifiedPopup", typeof(RectTransform), typeof(Canvas));
-        UiBuild.Stretch((RectTransform)go.transform);
-        return go.AddComponent<UnifiedPopup>();
-    }
+    public static UnifiedPopup CreateForMenu() => UiBuild.Canvas<UnifiedPopup>();
 
     private void Awake()
     {

@@ -12,6 +12,12 @@ using Object = UnityEngine.Object;
 
 public static class UiBuild
 {
+    public static T Canvas<T>() where T : Component
+    {
+        var go = new GameObject(typeof(T).Name, typeof(RectTransform), typeof(Canvas));
+        Stretch((RectTransform)go.transform);
+        return go.AddComponent<T>();
+    }
     static Sprite blank;
     public static Sprite Blank => blank ? blank : blank = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false, true), new Rect(0, 0, 4, 4), new Vector2(.5f, .5f), 100);
     public static RectTransform Rect(string name, Transform parent, params Type[] types)
@@ -93,12 +99,7 @@ public partial class InventoryGui
     public bool m_multiCrafting;
     public CraftingStation m_recipeStation;
 
-    public static InventoryGui CreateForWorld()
-    {
-        var go = new GameObject("InventoryGui", typeof(RectTransform), typeof(Canvas));
-        UiBuild.Stretch((RectTransform)go.transform);
-        return go.AddComponent<InventoryGui>();
-    }
+    public static InventoryGui CreateForWorld() => UiBuild.Canvas<InventoryGui>();
 
     private void Awake()
     {
