@@ -70,8 +70,8 @@ public sealed class Host
             case "language": Need(words, 1, 1, "language English|Russian"); if (words[1] != "English" && words[1] != "Russian") throw new HostError("unknown language: " + words[1]); World.Language = words[1]; break;
             case "menu": World.ShowMenu(); break;
             case "start": Need(words, 0, 1, "start [NAME]"); World.Start(words.Count > 1 ? words[1] : "Tester"); chests.Clear(); stations.Clear(); break;
-            case "relog": Me.GetType(); World.Relog(); chests.Clear(); stations.Clear(); break;
-            case "peer": Need(words, 1, 1, "peer NAME"); Me.GetType(); World.AddPeer(words[1]); break;
+            case "relog": _ = Me; World.Relog(); chests.Clear(); stations.Clear(); break;
+            case "peer": Need(words, 1, 1, "peer NAME"); _ = Me; World.AddPeer(words[1]); break;
             case "wait": Need(words, 1, 1, "wait SECONDS"); World.Wait(Number(words[1])); break;
             case "move": Need(words, 2, 2, "move X Z"); Me.transform.position = new Vector3(Number(words[1]), 0, Number(words[2])); World.Frame(); break;
             case "die": Me.OnDeath(); World.Frame(); break;
@@ -81,40 +81,40 @@ public sealed class Host
                 var at = words.Count == 5 ? new Vector3(Number(words[3]), 0, Number(words[4])) : Me.transform.position;
                 ItemDrop.SpawnOnGround(Prefab(words[1]), Whole(words[2]), at); World.Frame(); break;
             case "chest":
-                { var peer = PeerOf(words); Need(words, 3, 3, "chest NAME X Z [@PEER]"); Me.GetType(); var chest = WorldPrefabs.Spawn(WorldPrefabs.Chest, new Vector3(Number(words[2]), 0, Number(words[3])), peer); chest.name = words[1]; chests[words[1]] = chest.GetComponent<Container>(); World.Frame(); break; }
+                { var peer = PeerOf(words); Need(words, 3, 3, "chest NAME X Z [@PEER]"); _ = Me; var chest = WorldPrefabs.Spawn(WorldPrefabs.Chest, new Vector3(Number(words[2]), 0, Number(words[3])), peer); chest.name = words[1]; chests[words[1]] = chest.GetComponent<Container>(); World.Frame(); break; }
             case "put":
                 { Need(words, 3, 3, "put CHEST PREFAB COUNT"); var chest = Chest(words[1]); var peer = chest.GetComponent<ZNetView>().GetZDO().GetOwner(); var prefab = Prefab(words[2]); var count = Whole(words[3]); ZNet.RunAs(peer, () => { if (!AddStacks(chest.GetInventory(), prefab, count, null)) Console.WriteLine("error: chest " + words[1] + " is full"); }); World.Frame(); break; }
             case "ward":
-                { var peer = PeerOf(words); Need(words, 3, 3, "ward X Z RADIUS [@PEER]"); Me.GetType(); WorldPrefabs.Spawn(WorldPrefabs.Ward, new Vector3(Number(words[1]), 0, Number(words[2])), peer).GetComponent<PrivateArea>().m_radius = Number(words[3]); World.Frame(); break; }
+                { var peer = PeerOf(words); Need(words, 3, 3, "ward X Z RADIUS [@PEER]"); _ = Me; WorldPrefabs.Spawn(WorldPrefabs.Ward, new Vector3(Number(words[1]), 0, Number(words[2])), peer).GetComponent<PrivateArea>().m_radius = Number(words[3]); World.Frame(); break; }
             case "station":
                 {
-                    var peer = PeerOf(words); Need(words, 4, 4, "station workbench|smelter|cooking NAME X Z [@PEER]"); Me.GetType();
+                    var peer = PeerOf(words); Need(words, 4, 4, "station workbench|smelter|cooking NAME X Z [@PEER]"); _ = Me;
                     if (words[1] != "workbench" && words[1] != "smelter" && words[1] != "cooking") throw new HostError("unknown station: " + words[1]);
                     var station = WorldPrefabs.Spawn(words[1] == "workbench" ? WorldPrefabs.Workbench : words[1] == "smelter" ? WorldPrefabs.Smelter : WorldPrefabs.CookingStation, new Vector3(Number(words[3]), 0, Number(words[4])), peer); station.name = words[2]; stations[words[2]] = station; World.Frame(); break;
                 }
-            case "inventory": Me.GetType(); InventoryGui.instance.Show(null); World.Frame(); break;
-            case "open": { var peer = PeerOf(words); Need(words, 1, 1, "open CHEST [@PEER]"); Me.GetType(); var chest = Chest(words[1]); ZNet.RunAs(peer, () => chest.Interact(Player.m_localPlayer, false, false)); World.Wait(0.3f); break; }
+            case "inventory": _ = Me; InventoryGui.instance.Show(null); World.Frame(); break;
+            case "open": { var peer = PeerOf(words); Need(words, 1, 1, "open CHEST [@PEER]"); _ = Me; var chest = Chest(words[1]); ZNet.RunAs(peer, () => chest.Interact(Player.m_localPlayer, false, false)); World.Wait(0.3f); break; }
             case "close": InventoryGui.instance.Hide(); World.Frame(); break;
             case "click": Need(words, 1, 1, "click OBJECT"); UiHost.Click(Ui(words[1])); World.Frame(); break;
             case "middle": case "ctrl-middle":
-                Need(words, 2, 2, words[0] + " X Y"); Me.GetType();
+                Need(words, 2, 2, words[0] + " X Y"); _ = Me;
                 Visible(); if (words[0] == "ctrl-middle") ZInput.HeldKeys.Add(KeyCode.LeftControl);
                 try { if (!UiHost.ClickSlot(Whole(words[1]), Whole(words[2]), PointerEventData.InputButton.Middle)) throw new HostError("no such slot"); }
                 finally { ZInput.HeldKeys.Remove(KeyCode.LeftControl); }
                 World.Frame(); break;
-            case "drag": Need(words, 4, 4, "drag X Y X2 Y2"); Me.GetType(); Drag(Whole(words[1]), Whole(words[2]), Whole(words[3]), Whole(words[4])); World.Frame(); break;
+            case "drag": Need(words, 4, 4, "drag X Y X2 Y2"); _ = Me; Drag(Whole(words[1]), Whole(words[2]), Whole(words[3]), Whole(words[4])); World.Frame(); break;
             case "type":
                 {
                     if (words.Count < 3) throw new HostError("usage: type OBJECT TEXT");
                     var field = Ui(words[1]).GetComponentInChildren<TMP_InputField>(true) ?? throw new HostError(words[1] + " is not an input field");
                     field.text = string.Join(" ", words.Skip(2)); field.onEndEdit.Invoke(field.text); World.Frame(); break;
                 }
-            case "stackall": Me.GetType(); if (!InventoryGui.instance.IsContainerOpen()) throw new HostError("no chest is open"); UiHost.Click(InventoryGui.instance.m_stackAllButton.gameObject); World.Frame(); break;
-            case "hold": Need(words, 1, 1, "hold CHEST"); Me.GetType(); Hold(Chest(words[1])); break;
-            case "use": Need(words, 1, 2, "use STATION [fuel]"); Me.GetType(); if (words.Count == 3 && words[2] != "fuel") throw new HostError("usage: use STATION [fuel]"); Use(Station(words[1]), words.Count == 3); World.Frame(); break;
-            case "craft": Need(words, 1, 1, "craft ITEM"); Me.GetType(); Visible(); if (!InventoryGui.instance.SelectRecipe(words[1])) throw new HostError("no recipe " + words[1] + " here"); World.Frame(); UiHost.Click(Ui("Craft")); World.Wait(0.3f); break;
-            case "hammer": Me.GetType(); Me.SetPlaceMode(WorldPrefabs.BuildPieces.ToList()); World.Frame(); break;
-            case "build": Need(words, 3, 3, "build PIECE X Z"); Me.GetType(); Build(words[1], new Vector3(Number(words[2]), 0, Number(words[3]))); break;
+            case "stackall": _ = Me; if (!InventoryGui.instance.IsContainerOpen()) throw new HostError("no chest is open"); UiHost.Click(InventoryGui.instance.m_stackAllButton.gameObject); World.Frame(); break;
+            case "hold": Need(words, 1, 1, "hold CHEST"); _ = Me; Hold(Chest(words[1])); break;
+            case "use": Need(words, 1, 2, "use STATION [fuel]"); _ = Me; if (words.Count == 3 && words[2] != "fuel") throw new HostError("usage: use STATION [fuel]"); Use(Station(words[1]), words.Count == 3); World.Frame(); break;
+            case "craft": Need(words, 1, 1, "craft ITEM"); _ = Me; Visible(); if (!InventoryGui.instance.SelectRecipe(words[1])) throw new HostError("no recipe " + words[1] + " here"); World.Frame(); UiHost.Click(Ui("Craft")); World.Wait(0.3f); break;
+            case "hammer": _ = Me; Me.SetPlaceMode(WorldPrefabs.BuildPieces.ToList()); World.Frame(); break;
+            case "build": Need(words, 3, 3, "build PIECE X Z"); _ = Me; Build(words[1], new Vector3(Number(words[2]), 0, Number(words[3]))); break;
             case "config": Config(words); break;
             case "show": Show(words); break;
             default: throw new HostError("unknown command: " + words[0]);
