@@ -54,6 +54,16 @@ public class ChestTests
         Assert.DoesNotContain("Stone", output.Substring(output.IndexOf("x16")));
     }
 
+    [Fact]
+    public void UnansweredDepositLetsTheNearbyJobGoOn()
+    {
+        var game = Nearby("peer Bob", "chest bobs -5 0 @Bob", "put bobs Stone 1", "give Stone 10");
+        game.Run("stackall", "wait 0.1");
+        Assert.True(Player.m_localPlayer.m_customData.ContainsKey(SharedChestTransfer.PendingKey));
+        UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name == "bobs").gameObject);
+        Assert.Contains("message: Items deposited: 20. Chests: 1", game.Run("wait 16"));
+    }
+
     [Theory]
     [InlineData("@Bob", "message: Items deposited: 0. Chests: 0", "0,0 Resin x1")]
     [InlineData("", "message: Items deposited: 20. Chests: 1", "0,0 Resin x21")]

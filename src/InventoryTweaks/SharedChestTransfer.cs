@@ -87,7 +87,7 @@ internal static class SharedChestTransfer {
             if (pending != null && pending.phase == 1 && Time.unscaledTime - started > 10) Warn();
         } catch (Exception ex) { Log(ex); Warn(); }
     }
-    private static void Suspend() { player.m_customData[SuspendedPrefix + pending.sequence] = ChestTransactionCodec.Encode(pending); player.m_customData.Remove(PendingKey); pending = null; completed = null; contacted.Clear(); nextRecovery = Time.unscaledTime + 5; }
+    private static void Suspend() { player.m_customData[SuspendedPrefix + pending.sequence] = ChestTransactionCodec.Encode(pending); player.m_customData.Remove(PendingKey); nextRecovery = Time.unscaledTime + 5; Finish(0); }
     private static void RestoreSuspended() { if (Time.unscaledTime < nextRecovery) return; nextRecovery = Time.unscaledTime + 5; foreach (var item in player.m_customData.Where(k => k.Key.StartsWith(SuspendedPrefix, StringComparison.Ordinal)).ToList()) { var t = ChestTransactionCodec.Decode<ChestTransaction>(item.Value); if (t.world == ZNet.instance.GetWorldUID() && Find(t)) { player.m_customData[PendingKey] = item.Value; player.m_customData.Remove(item.Key); return; } } }
     private static void Warn() { if (warned || pending == null || pending.phase == 0) return; warned = true; InventoryTweaksPlugin.Notify(ModText.DepositPending); }
     private static void Finish(int count) { var done = completed; pending = null; completed = null; contacted.Clear(); if (done != null) done(count); }
