@@ -47,6 +47,14 @@ public class CraftingTests
         Assert.Equal("", game.Run("show inventory"));
     }
 
+    [Fact]
+    public void TooFewResourcesForAPieceLeaveTheChestAlone()
+    {
+        var output = new Session().Run("start", "chest a 3 0", "put a Wood 3", "give Wood 2", "hammer", "click Mode", "build piece_chest_wood 2 2", "wait 2", "show chest a", "show inventory");
+        Assert.Contains("message: Missing requirements", output);
+        Assert.Contains("0,0 Wood x3\n0,0 Wood x2\n", output.Replace("\r", ""));
+    }
+
     [Theory]
     [InlineData(false, "$item_wood", 10)]
     [InlineData(true, "$item_stone", 2)]

@@ -468,6 +468,10 @@ namespace InventoryTweaks
             {
                 return true;
             }
+            if (!player.HaveRequirements(piece, Player.RequirementMode.CanBuild))
+            {
+                return true;
+            }
             Vector3 p = ghost.transform.position;
             Quaternion r = ghost.transform.rotation;
             return CraftResources.Prepare(CraftResources.Needs(piece.m_resources, 0, 1), true, () =>
