@@ -536,7 +536,8 @@ namespace UnityEngine
             foreach (var go in GameObject.s_all.ToArray()) if (go.transform.m_parent is null) Object.Destroy(go);
             GameObject.s_all.Clear();
             RenderTexture.active = null;
-            Time.time = Time.unscaledTime = Time.deltaTime = 0; s_frames = 0;
+            // The clock runs on across boots in one process, as the plug-in's static timers do.
+            Time.deltaTime = 0;
         }
     }
 
