@@ -202,7 +202,7 @@ namespace InventoryTweaks
             }
             catch (Exception e) { Log(e); }
         }
-        private static void Log(Exception ex) { InventoryTweaksPlugin.Instance.LoggerForUi("Automatic loading: " + ex); }
+        private static void Log(Exception ex) { InventoryTweaksPlugin.Instance.LogWarning("Automatic loading: " + ex); }
     }
     [DataContract] internal sealed class DirectFeed
     {

@@ -462,7 +462,7 @@ namespace InventoryTweaks
         }
         private static void Log(Exception ex)
         {
-            InventoryTweaksPlugin.Instance.LoggerForUi(
+            InventoryTweaksPlugin.Instance.LogWarning(
                 "Crafting withdrawal: " + ex);
         }
     }

@@ -287,7 +287,7 @@ internal static class DirectStationTransfer
         CraftResources.Invalidate();
     }
 
-    private static void Log(Exception ex) => InventoryTweaksPlugin.Instance.LoggerForUi("Direct station transfer: " + ex);
+    private static void Log(Exception ex) => InventoryTweaksPlugin.Instance.LogWarning("Direct station transfer: " + ex);
 }
 
 [DataContract]

@@ -298,7 +298,7 @@ public sealed class InventoryTweaksPlugin : BaseUnityPlugin
     internal static void TogglePin(int x, int y)
     { if (!Player.m_localPlayer || IsDragging() || Player.m_localPlayer.IsTeleporting()) return; if (!EnsurePins()) return; if (invalidSave) { Notify(ModText.InvalidPins); return; } var pin = Rules.PinAt(Pins, x, y); if (pin != null) { Pins.Remove(pin); SavePins(); return; } var item = Owner.GetInventory().GetItemAt(x, y); var prefab = Prefab(item); if (string.IsNullOrEmpty(prefab)) return; Pins.Add(new SlotPin { x = x, y = y, prefab = prefab, matchCreator = item.m_crafterID != 0 || !string.IsNullOrEmpty(item.m_crafterName) || (ObjectDB.instance && ObjectDB.instance.GetRecipe(item) != null), crafterId = item.m_crafterID, crafterName = item.m_crafterName, variant = item.m_variant, quality = item.m_quality, displayName = item.m_shared.m_name }); SavePins(); }
     internal static void Notify(string message) { if (MessageHud.instance) MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, message, 0, null, false, true); }
-    internal void LoggerForUi(string message) { Logger.LogWarning(message); }
+    internal void LogWarning(string message) { Logger.LogWarning(message); }
     internal static void Signal(Inventory inventory) { Changed.Invoke(inventory, new object[] { false, false }); }
 
     internal static void Combine() { Combine(true, true); }

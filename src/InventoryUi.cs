@@ -565,7 +565,7 @@ internal static class InventoryUi
         {
             if (texture) Object.Destroy(texture);
             grayIcons[source] = source;
-            InventoryTweaksPlugin.Instance.LoggerForUi("Gray icon fallback: " + error.Message);
+            InventoryTweaksPlugin.Instance.LogWarning("Gray icon fallback: " + error.Message);
             return source;
         }
         finally { RenderTexture.active = previous; if (intermediate) RenderTexture.ReleaseTemporary(intermediate); }

@@ -110,7 +110,7 @@ internal static class NearbyStorage
         catch (System.Exception ex)
         {
             job = null;
-            InventoryTweaksPlugin.Instance.LoggerForUi("Nearby storage stopped: " + ex);
+            InventoryTweaksPlugin.Instance.LogWarning("Nearby storage stopped: " + ex);
             InventoryTweaksPlugin.Notify(ModText.NearbyFailed);
         }
     }

@@ -175,5 +175,5 @@ internal static class SharedChestTransfer {
         } catch (Exception ex) { Log(ex); }
     }
     private static void SendReply(ZNetView view, long sender, ChestTransaction request) { request.payload = null; ZPackage package = new ZPackage(); package.Write(ChestTransactionCodec.Encode(request)); view.InvokeRPC(sender, ReplyRpc, package); }
-    private static void Log(Exception ex) { InventoryTweaksPlugin.Instance.LoggerForUi("Shared chest transfer: " + ex); }
+    private static void Log(Exception ex) { InventoryTweaksPlugin.Instance.LogWarning("Shared chest transfer: " + ex); }
 }}

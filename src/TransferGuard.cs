@@ -27,7 +27,7 @@ internal static class TransferGuard
             }
             return (bool)anyBlocked!.Invoke(getBlock!.Invoke(null, new object[] { inventory }), null)!;
         }
-        catch (Exception ex) { if (!warned) { warned = true; InventoryTweaksPlugin.Instance.LoggerForUi("Cannot read MultiUserChest reservations; transfers paused: " + ex.Message); } return true; }
+        catch (Exception ex) { if (!warned) { warned = true; InventoryTweaksPlugin.Instance.LogWarning("Cannot read MultiUserChest reservations; transfers paused: " + ex.Message); } return true; }
     }
 
     internal static bool PlayerBusy() => (AdditionalBusy != null && AdditionalBusy())
