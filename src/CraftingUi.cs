@@ -372,10 +372,10 @@ internal static class CraftingUi
         {
             if (!image.enabled || !image.sprite || image.color.a <= 0f) continue;
             var candidate = (RectTransform)image.transform;
-            Rect bounds2 = BoundsIn(candidate, frame);
-            if (bounds2.xMin > bounds.xMin + 1f || bounds2.yMin > bounds.yMin + 1f
-                || bounds2.xMax < bounds.xMax - 1f || bounds2.yMax < bounds.yMax - 1f) continue;
-            float area = bounds2.width * bounds2.height;
+            Rect candidateBounds = BoundsIn(candidate, frame);
+            if (candidateBounds.xMin > bounds.xMin + 1f || candidateBounds.yMin > bounds.yMin + 1f
+                || candidateBounds.xMax < bounds.xMax - 1f || candidateBounds.yMax < bounds.yMax - 1f) continue;
+            float area = candidateBounds.width * candidateBounds.height;
             if (area < frame.rect.width * frame.rect.height * 0.95f && area < backgroundArea)
             {
                 backgroundArea = area;

@@ -90,14 +90,14 @@ namespace InventoryTweaks
                 var position = new Vector3(delivery.x, delivery.y, delivery.z);
                 if (Vector3.Distance(player.transform.position, position) > 40) continue;
                 var delayed = SharedChestTransfer.Unpack(delivery.payload);
-                var column = 0;
+                var index = 0;
                 foreach (var item in delayed.GetAllItems())
                 {
-                    item.m_gridPos = new Vector2i(column % 8, column / 8);
-                    column++;
+                    item.m_gridPos = new Vector2i(index % 8, index / 8);
+                    index++;
                 }
                 var grave = new Inventory("Late death resources", null, 8,
-                    Math.Max(1, (column + 7) / 8));
+                    Math.Max(1, (index + 7) / 8));
                 grave.GetAllItems().AddRange(delayed.GetAllItems());
                 var graveObject = UnityEngine.Object.Instantiate(
                     (GameObject)GravePrefab.GetValue(player), position,

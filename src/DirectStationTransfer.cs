@@ -199,7 +199,7 @@ internal static class DirectStationTransfer
                 var items = SharedChestTransfer.Unpack(t.payload).GetAllItems();
                 if (items.Count != 1 || items[0].m_stack != 1) return;
                 var item = items[0]; t.accepted = 0;
-                var player = Player.GetAllPlayers().FirstOrDefault(p2 => p2.GetPlayerID() == t.character);
+                var player = Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == t.character);
                 if (player && AutoFeed.Enabled.Value && CraftingSettings.Enabled.Value &&
                     AutoFeed.Access(station, player, t.radius) &&
                     SharedChestTransfer.RemoteAccess(chest, player, player.GetComponent<ZNetView>().GetZDO().GetOwner(), t.radius) &&

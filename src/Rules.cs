@@ -186,11 +186,11 @@ namespace InventoryTweaks
                 group = group.OrderByDescending(j => items[j].Equipped && items[j].IsAmmo)
                     .ThenByDescending(j => { var p = PinAt(pins, items[j].X, items[j].Y); return p != null && p.Matches(items[j]); })
                     .ThenBy(j => items[j].Y).ThenBy(j => items[j].X).ToList();
-                long base_ = group.Sum(j => (long)items[j].Count);
+                long remaining = group.Sum(j => (long)items[j].Count);
                 foreach (int j in group)
                 {
-                    counts[j] = (int)Math.Min(items[j].Max, base_);
-                    base_ -= counts[j];
+                    counts[j] = (int)Math.Min(items[j].Max, remaining);
+                    remaining -= counts[j];
                 }
             }
             return counts;
