@@ -10,10 +10,10 @@ namespace InventoryTweaks
     internal static class CraftWithdrawal
     {
         private const string Prefix = "com.obdeza.InventoryTweaks.withdraw.v1";
-        private const string PendingKey = "com.obdeza.InventoryTweaks.withdraw.v1.pending";
-        private const string CacheKey = "com.obdeza.InventoryTweaks.withdraw.v1.cache";
-        private const string SequenceKey = "com.obdeza.InventoryTweaks.withdraw.v1.sequence";
-        private const string CompletionKey = Prefix + ".receipt.";
+        private const string PendingKey = Prefix + ".pending";
+        private const string CacheKey = Prefix + ".cache";
+        private const string SequenceKey = Prefix + ".sequence";
+        private const string ReceiptKey = Prefix + ".receipt.";
         private const string RequestRpc = "IT_Withdraw_v1";
         private const string ReplyRpc = "IT_WithdrawReply_v1";
         private static Player owner;
@@ -279,7 +279,7 @@ namespace InventoryTweaks
                 var caller = Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == request.character);
                 var callerView = caller ? caller.GetComponent<ZNetView>() : null;
                 if (!callerView || !callerView.IsValid() || callerView.GetZDO().GetOwner() != sender) return;
-                var key = CompletionKey + request.character.ToString();
+                var key = ReceiptKey + request.character.ToString();
                 var data = view.GetZDO().GetString(key, "");
                 var current = string.IsNullOrEmpty(data) ? null :
                     ChestTransactionCodec.Decode<CraftRequest>(data);

@@ -70,7 +70,7 @@ public sealed class InventoryTweaksPlugin : BaseUnityPlugin
         configWriteTime = System.IO.File.GetLastWriteTimeUtc(Config.ConfigFilePath);
         harmony = new Harmony(PluginGuid);
         harmony.PatchAll(typeof(InventoryTweaksPlugin).Assembly);
-        Logger.LogInfo("Inventory Tweaks 2.2.1 loaded");
+        Logger.LogInfo(PluginName + " " + PluginVersion + " loaded");
     }
 
     private void LateUpdate()
