@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Text;
 using UnityEngine;
 using Component = UnityEngine.Component;
 
@@ -23,7 +22,7 @@ namespace InventoryTweaks
         private static readonly MethodInfo LoadChest = AccessTools.Method(typeof(Container), "Load"), SaveChest = AccessTools.Method(typeof(Container), "Save"), WardEnabled = AccessTools.Method(typeof(PrivateArea), "IsEnabled"), WardInside = AccessTools.Method(typeof(PrivateArea), "IsInside"), WardPermitted = AccessTools.Method(typeof(PrivateArea), "IsPermitted");
         private static bool holding, dirty, failed;
         private static float nextSend;
-        internal static void Bind(BepInEx.Configuration.ConfigFile config)
+        internal static void Bind(ConfigFile config)
         {
             Enabled = config.Bind("AutoFeed", "Enabled", true, "Allow manual station interactions to use chest ingredients and food. Both character toggles default off. / Брать ингредиенты и еду из сундуков при ручном взаимодействии со станцией; оба чекбокса по умолчанию выключены. Применяется без перезапуска.");
             CraftWithdrawal.CacheReserved = () => holding || pending != null || dirty || failed;
@@ -145,7 +144,7 @@ namespace InventoryTweaks
             ZNetView v = View(c); if (!v || !v.IsValid()) return;
             contacted.Add(v.GetZDO().GetOwner()); ZPackage p = new ZPackage(); p.Write(ChestTransactionCodec.Encode(pending));
             if (v.IsOwner()) Receive(c, owner.GetComponent<ZNetView>().GetZDO().GetOwner(), new ZPackage(p.GetArray()));
-            else v.InvokeRPC(Rpc, new object[] { p });
+            else v.InvokeRPC(Rpc, p);
         }
         private static void Receive(Component station, long sender, ZPackage packet)
         {
@@ -171,7 +170,7 @@ namespace InventoryTweaks
                     view.GetZDO().Set(key, ChestTransactionCodec.Encode(t));
                 }
                 ZPackage r = new ZPackage(); r.Write(ChestTransactionCodec.Encode(t));
-                if (p == Player.m_localPlayer) Reply(station, view.GetZDO().GetOwner(), new ZPackage(r.GetArray())); else view.InvokeRPC(sender, ReplyRpc, new object[] { r });
+                if (p == Player.m_localPlayer) Reply(station, view.GetZDO().GetOwner(), new ZPackage(r.GetArray())); else view.InvokeRPC(sender, ReplyRpc, r);
             }
             catch (Exception e) { Log(e); }
         }

@@ -230,7 +230,7 @@ internal static class CraftingUi
         modeObject.transform.SetParent(root, false);
         Place((RectTransform)modeObject.transform, 0, 150);
         var image = modeObject.GetComponent<Image>();
-        CopyImage((template.targetGraphic as Image), image);
+        CopyImage(template.targetGraphic as Image, image);
         var mode = modeObject.GetComponent<CraftModeButton>();
         mode.Building = building;
         mode.targetGraphic = image;
@@ -252,7 +252,7 @@ internal static class CraftingUi
         fieldObject.transform.SetParent(root, false);
         Place((RectTransform)fieldObject.transform, 158, 86);
         var fieldImage = fieldObject.GetComponent<Image>();
-        CopyImage((template.targetGraphic as Image), fieldImage);
+        CopyImage(template.targetGraphic as Image, fieldImage);
         panel.Input = fieldObject.AddComponent<TMP_InputField>();
         panel.Input.targetGraphic = fieldImage;
         panel.Input.navigation = navigation;
@@ -261,7 +261,7 @@ internal static class CraftingUi
         viewportObject.transform.SetParent(fieldObject.transform, false);
         Stretch((RectTransform)viewportObject.transform, 6);
         var inputText = Label(templateText, viewportObject.transform);
-        ((Graphic)inputText).color = Color.white;
+        inputText.color = Color.white;
         panel.Input.textViewport = (RectTransform)viewportObject.transform;
         panel.Input.textComponent = inputText;
         panel.Input.lineType = TMP_InputField.LineType.SingleLine;
@@ -301,7 +301,7 @@ internal static class CraftingUi
         var boxObject = new GameObject("Box", typeof(RectTransform), typeof(Image));
         boxObject.transform.SetParent(holder.transform, false);
         Place((RectTransform)boxObject.transform, 0, 32);
-        CopyImage((template.targetGraphic as Image), boxObject.GetComponent<Image>());
+        CopyImage(template.targetGraphic as Image, boxObject.GetComponent<Image>());
         var markLabel = Label(text, boxObject.transform);
         markLabel.text = "×";
         markLabel.color = Color.yellow;
@@ -406,7 +406,7 @@ internal static class CraftingUi
     {
         var label = UnityEngine.Object.Instantiate(template, parent, false);
         Stretch((RectTransform)label.transform, 3);
-        ((Graphic)label).raycastTarget = false;
+        label.raycastTarget = false;
         label.alignment = TextAlignmentOptions.Center;
         label.enableAutoSizing = true;
         label.fontSizeMin = 10f;

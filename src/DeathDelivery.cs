@@ -121,9 +121,7 @@ namespace InventoryTweaks
             __state = -1;
             if (__instance != Player.m_localPlayer ||
                 ZoneSystem.instance.GetGlobalKey(GlobalKeys.PvPAlwaysOn)) return;
-            var inventory = __instance.GetInventory();
-            var originalHeight = inventory.GetHeight();
-            __state = originalHeight;
+            __state = __instance.GetInventory().GetHeight();
             CraftWithdrawal.OnDeath();
             SharedChestTransfer.OnDeath();
         }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using BepInEx;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 

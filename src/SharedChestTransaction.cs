@@ -1,9 +1,7 @@
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Text;
-using UnityEngine.UI;
 
 namespace InventoryTweaks;
 

@@ -1,7 +1,5 @@
-using System;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace InventoryTweaks;
@@ -18,7 +16,7 @@ public sealed class SlotDecoration : MonoBehaviour
 	{
 		element = target;
 		handler = target.GetComponentInChildren<UIInputHandler>(true);
-		if ((bool)handler)
+		if (handler)
 		{
 			handler.m_onMiddleClick += OnMiddleClick;
 		}
@@ -94,11 +92,11 @@ public sealed class SlotDecoration : MonoBehaviour
 
 	internal void SetPinned(bool pinned)
 	{
-		if ((bool)marker)
+		if (marker)
 		{
 			marker.SetActive(pinned);
 		}
-		if ((bool)frame)
+		if (frame)
 		{
 			frame.SetActive(pinned && InventoryTweaksPlugin.ShowPinnedSlotBorder.Value);
 		}
@@ -106,7 +104,7 @@ public sealed class SlotDecoration : MonoBehaviour
 
 	internal void SetMismatch(bool mismatch)
 	{
-		if ((bool)mismatchMarker)
+		if (mismatchMarker)
 		{
 			mismatchMarker.SetActive(mismatch);
 		}
@@ -126,21 +124,21 @@ public sealed class SlotDecoration : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		if ((bool)handler)
+		if (handler)
 		{
 			handler.m_onMiddleClick -= OnMiddleClick;
 		}
-		if ((bool)marker)
+		if (marker)
 		{
-			UnityEngine.Object.Destroy(marker);
+			Destroy(marker);
 		}
-		if ((bool)frame)
+		if (frame)
 		{
-			UnityEngine.Object.Destroy(frame);
+			Destroy(frame);
 		}
-		if ((bool)mismatchMarker)
+		if (mismatchMarker)
 		{
-			UnityEngine.Object.Destroy(mismatchMarker);
+			Destroy(mismatchMarker);
 		}
 	}
 }

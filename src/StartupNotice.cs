@@ -1,4 +1,3 @@
-using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;

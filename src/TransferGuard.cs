@@ -1,9 +1,7 @@
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using System;
-using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using UnityEngine;
 
 namespace InventoryTweaks;
