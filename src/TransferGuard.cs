@@ -2,7 +2,6 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using System;
 using System.Reflection;
-using UnityEngine;
 
 namespace InventoryTweaks;
 
