@@ -77,7 +77,7 @@ public sealed class Host
             case "die": Me.OnDeath(); World.Frame(); break;
             case "give": Give(words); break;
             case "ground":
-                Need(words, 2, 4, "ground PREFAB COUNT [X Z]");
+                Need(words, 2, 4, "ground PREFAB COUNT [X Z]"); if (words.Count == 4) throw new HostError("usage: ground PREFAB COUNT [X Z]");
                 var at = words.Count == 5 ? new Vector3(Number(words[3]), 0, Number(words[4])) : Me.transform.position;
                 ItemDrop.SpawnOnGround(Prefab(words[1]), Whole(words[2]), at); World.Frame(); break;
             case "chest":

@@ -20,6 +20,7 @@ public class CombineFilterTests
         Assert.Contains("0,0 Wood x40", game.Run("show inventory"));
 
         Assert.Contains("button InventoryTweaks_AutomaticCombine \"M\"", game.Run("click InventoryTweaks_AutomaticCombine", "show ui"));
+        Assert.Contains("error: usage: ground PREFAB COUNT [X Z]", game.Run("ground Stone 5 3"));
         game.Run("give Stone 10 1 1", "give Stone 10 2 1", "ground Stone 5", "wait 1");
         var shown = game.Run("show inventory");
         Assert.Contains("1,1 Stone x15", shown);
